@@ -1,0 +1,23 @@
+/*
+ * Stand-in for the Win32 sound API (WinMM.dll) on Linux, where the game has no sound device.
+ * The build compiles it into libWinMM.so beside Invaders.exe. PlaySound writes the name of the
+ * sound that it was asked to play to standard error, one line a call, and answers TRUE when
+ * that file exists, FALSE when not.
+ */
+#include <stdio.h>
+#include <unistd.h>
+
+int PlaySound(const char *name, int module, int flags)
+{
+	char path[260];
+	int n = 0;
+
+	/* The game's name comes without a trailing zero: it ends at the first unprintable byte. */
+	while (n < (int)sizeof(path) - 1 && name[n] >= ' ' && name[n] <= '~') {
+		path[n] = name[n];
+		n++;
+	}
+	path[n] = 0;
+	fprintf(stderr, "PlaySound: %s\n", path);
+	return access(path, F_OK) == 0;
+}
