@@ -120,13 +120,12 @@ public class Invaders : Form
 	public Int32 SND_SYNC = 0;
 	public Int32 SND_ASYNC = 1;
 	/// <summary>
-	/// ASCII bytes are passed without a trailing zero, so the name is not explicitly terminated for
-	/// the native call.
+	/// ASCII bytes are passed with a trailing zero, which ends the name for the native call.
 	/// </summary>
 	public void Play(string wfname)
 	{
 		byte[] btn = new byte[256];
-		btn=System.Text.Encoding.ASCII.GetBytes(wfname);
+		btn=System.Text.Encoding.ASCII.GetBytes(wfname + "\0");
 		PlaySound(btn, 0, SND_ASYNC);
 	}
 

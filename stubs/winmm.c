@@ -9,15 +9,6 @@
 
 int PlaySound(const char *name, int module, int flags)
 {
-	char path[260];
-	int n = 0;
-
-	/* The game's name comes without a trailing zero: it ends at the first unprintable byte. */
-	while (n < (int)sizeof(path) - 1 && name[n] >= ' ' && name[n] <= '~') {
-		path[n] = name[n];
-		n++;
-	}
-	path[n] = 0;
-	fprintf(stderr, "PlaySound: %s\n", path);
-	return access(path, F_OK) == 0;
+	fprintf(stderr, "PlaySound: %s\n", name);
+	return access(name, F_OK) == 0;
 }
