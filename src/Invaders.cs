@@ -143,7 +143,7 @@ public class Invaders : Form
 
 			if (mis1f[i]==1)
 			{
-				Pen p = new Pen(Color.Red);
+				Pen p = Pens.Red;
 				g.DrawLine(p,mis1x[i],mis1y[i]-5,mis1x[i],mis1y[i]+5);
 			}
 		}
@@ -153,7 +153,7 @@ public class Invaders : Form
 
 		if (pmf == 1)
 		{
-			Pen p = new Pen(Color.Blue);
+			Pen p = Pens.Blue;
 			g.DrawLine(p,pmx,pmy-5,pmx,pmy+5);
 		}
 
@@ -173,7 +173,7 @@ public class Invaders : Form
 					// tested at its centre point.
 					if (pmx>=xpos[slot]+2 && pmx<=xpos[slot]+23 && pmy>=ypos[slot]+2 && pmy <= ypos[slot]+27)
 					{
-						Pen p = new Pen(Color.Orange);
+						Pen p = Pens.Orange;
 						g.DrawLine(p,xpos[slot]+2,ypos[slot]+2,xpos[slot]+23,ypos[slot]+32);
 						g.DrawLine(p,xpos[slot]+2,ypos[slot]+32,xpos[slot]+23,ypos[slot]+2);
 						Play("InvaderHit.wav");
@@ -193,7 +193,7 @@ public class Invaders : Form
 			if (Math.Abs(xpos[slot]-px)<20
 				&& Math.Abs(ypos[slot]-py)<20)
 			{
-				Pen p = new Pen(Color.Orange);
+				Pen p = Pens.Orange;
 				g.DrawLine(p,px+2,py+2,px+23,py+32);
 				g.DrawLine(p,px+2,py+32,px+23,py+2);
 				pause = 1;
@@ -206,7 +206,7 @@ public class Invaders : Form
 				if (mis1x[slot]>=px+2 && mis1x[slot] <= px+22
 					&& mis1y[slot]>= py+2 && mis1y[slot]<=py+27)
 				{
-					Pen p = new Pen(Color.Orange);
+					Pen p = Pens.Orange;
 					g.DrawLine(p,px+2,py+2,px+23,py+32);
 					g.DrawLine(p,px+2,py+32,px+23,py+2);
 					pause = 1;
