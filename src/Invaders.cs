@@ -124,9 +124,7 @@ public class Invaders : Form
 	/// </summary>
 	public void Play(string wfname)
 	{
-		byte[] btn = new byte[256];
-		btn=System.Text.Encoding.ASCII.GetBytes(wfname + "\0");
-		PlaySound(btn, 0, SND_ASYNC);
+		PlaySound(System.Text.Encoding.ASCII.GetBytes(wfname + "\0"), 0, SND_ASYNC);
 	}
 
 	protected override void OnPaint(PaintEventArgs e)
@@ -143,8 +141,7 @@ public class Invaders : Form
 
 			if (mis1f[i]==1)
 			{
-				Pen p = Pens.Red;
-				g.DrawLine(p,mis1x[i],mis1y[i]-5,mis1x[i],mis1y[i]+5);
+				g.DrawLine(Pens.Red,mis1x[i],mis1y[i]-5,mis1x[i],mis1y[i]+5);
 			}
 		}
 
@@ -153,8 +150,7 @@ public class Invaders : Form
 
 		if (pmf == 1)
 		{
-			Pen p = Pens.Blue;
-			g.DrawLine(p,pmx,pmy-5,pmx,pmy+5);
+			g.DrawLine(Pens.Blue,pmx,pmy-5,pmx,pmy+5);
 		}
 
 		// Collision checks run here in the paint handler, so they happen once per repaint rather
