@@ -51,7 +51,7 @@ public class Invaders : Form
 		r = new Random();
 		ResetGame();
 		this.KeyPress += new 
-			System.Windows.Forms.KeyPressEventHandler(Form1_KeyPress);
+			System.Windows.Forms.KeyPressEventHandler(Invaders_KeyPress);
 		SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
 			ControlStyles.DoubleBuffer, true);
 		t = new Thread(new ThreadStart(Run));
@@ -367,7 +367,7 @@ public class Invaders : Form
 			}
 		}
 	}
-	private void Form1_KeyPress(object sender, 
+	private void Invaders_KeyPress(object sender, 
 		   System.Windows.Forms.KeyPressEventArgs e)
 	{
 		// Player moving left
